@@ -14,8 +14,7 @@ namespace FNF.Utility
         public void AddTalkTask(string text)
         {
             Console.WriteLine("BouyomiChan: " + text);
-            DateTime start = NowPlaying ? speakingUntil : DateTime.Now;
-            speakingUntil = start.AddMilliseconds(MillisecondsPerChar * text.Length);
+            speakingUntil = DateTime.Now.AddMilliseconds(MillisecondsPerChar * text.Length);
         }
 
         public bool NowPlaying

@@ -12,7 +12,7 @@ import signal
 import sys
 import tty
 
-name = sys.argv[1] if len(sys.argv) > 1 else "COM7"
+name = sys.argv[1]
 master, slave = pty.openpty()
 tty.setraw(slave)
 if os.path.lexists(name):
