@@ -249,6 +249,10 @@ namespace PTT
                 catch (System.Runtime.Remoting.RemotingException)
                 {
                     //棒読みちゃんに接続できなかった場合
+                    if (serialPort1.IsOpen)
+                    {
+                        ptt_off(); // 話している途中で切れた場合もPTT off
+                    }
                     MessageBox.Show("棒読みちゃんに接続できませんでした");
                 }
             

@@ -161,6 +161,15 @@ namespace PTT.Tests
             Assert.Contains("BouyomiChan:    CQ test", spoken.ToString());
             Assert.Equal("CQ test\r\n", Find<TextBox>(form, "textBox1").Text);
             Assert.Equal("", Find<TextBox>(form, "TextBox_talk").Text);
+
+            // BouyomiChan drops its connection while it speaks: the error box shows and the transmitter is unkeyed all the same.
+            var bouyomiChan = (IDisposable)typeof(Form1).GetField("BouyomiChan", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            Find<TextBox>(form, "TextBox_talk").Text = "CQ CQ CQ de test";
+            new Thread(() => { Thread.Sleep(300); bouyomiChan.Dispose(); }).Start();
+            Click(form, "Button_talk");
+
+            Assert.Equal(new[] { "" }, messageBoxes);
+            Assert.Equal(new[] { "TX1;", "TX0;", "TX1;", "TX0;" }, RadioLines(4));
             form.Close();
         }
 
