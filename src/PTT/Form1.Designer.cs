@@ -1,15 +1,10 @@
 namespace PTT
 {
-    using FNF.Utility;
     using System;
-    using System.Collections.Generic;
     using System.ComponentModel;
     using System.Drawing;
     using System.IO.Ports;
-    using System.Runtime.Remoting;
-    using System.Threading;
     using System.Windows.Forms;
-    using System.Xml.Serialization;
 
     public partial class Form1 : Form
     {
@@ -534,7 +529,7 @@ namespace PTT
             this.button_No1.Text = "Tx 1";
             this.button_No1.UseVisualStyleBackColor = true;
             this.button_No1.Click += new EventHandler(this.button_No1_Click);
-            this.pictureBox1.Image = (Image) PTT.Properties.Resources.ptt_logo;
+            this.pictureBox1.Image = PTT.Properties.Resources.ptt_logo;
             this.pictureBox1.Location = new System.Drawing.Point(12, 0x166);
             this.pictureBox1.Name = "pictureBox1";
             this.pictureBox1.Size = new System.Drawing.Size(220, 0x2d);

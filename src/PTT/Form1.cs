@@ -58,8 +58,7 @@ namespace PTT
             int x = 0;
             for (int i = 0; i < send_data.Length; i += 2)
             {
-                string temp = send_data.Substring(i, 2);
-                result[x] = Convert.ToByte(temp, 16);
+                result[x] = Convert.ToByte(send_data.Substring(i, 2), 16);
                 x++;
             }
             serialPort1.Write(result, 0, result.Length);
@@ -178,7 +177,7 @@ namespace PTT
                 XmlSerializer serializer = new XmlSerializer(typeof(Config));
                 StreamReader sr = new StreamReader(path, new UTF8Encoding(false));
 
-                var result = (Config)serializer.Deserialize((TextReader)sr);
+                var result = (Config)serializer.Deserialize(sr);
 
                 sr.Close();
 
@@ -397,7 +396,7 @@ namespace PTT
 
                 XmlSerializer serializer = new XmlSerializer(typeof(Config));                         
                 StreamWriter sw = new StreamWriter("./config.xml", false, new UTF8Encoding(false)); 
-                serializer.Serialize((TextWriter)sw, data);                                          
+                serializer.Serialize(sw, data);                                          
                 sw.Close();                                                                       
 
                 Label_ReadData.Text = "Write DATA";
