@@ -483,13 +483,13 @@ namespace PTT
         private void TextBox_civ_address_KeyDown(object sender, KeyEventArgs e)
         {
             bool keyFlg = true;
-            if (e.KeyValue >= 0x41 && e.KeyValue <= 0x46 || //A～F
-                e.KeyValue >= 0x30 && e.KeyValue <= 0x39 || //0～9
-                e.KeyValue >= 0x60 && e.KeyValue <= 0x69 || //テンキー0～9
-                e.KeyValue == 0x25 || //←
-                e.KeyValue == 0x27 || //→
-                e.KeyValue == 0x2E || //Delete
-                e.KeyValue == 0x08) //BackSpace
+            if (e.KeyValue >= (int)Keys.A && e.KeyValue <= (int)Keys.F || //A～F
+                e.KeyValue >= (int)Keys.D0 && e.KeyValue <= (int)Keys.D9 || //0～9
+                e.KeyValue >= (int)Keys.NumPad0 && e.KeyValue <= (int)Keys.NumPad9 || //テンキー0～9
+                e.KeyValue == (int)Keys.Left || //←
+                e.KeyValue == (int)Keys.Right || //→
+                e.KeyValue == (int)Keys.Delete || //Delete
+                e.KeyValue == (int)Keys.Back) //BackSpace
             {
                 keyFlg = false;
             }
