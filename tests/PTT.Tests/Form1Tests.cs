@@ -16,7 +16,7 @@ using Xunit;
 namespace PTT.Tests
 {
     /// <summary>
-    /// The jobs of Form1, each run as a user runs it: controls found by Name as the designer joins them,
+    /// What Form1 does, each part run as a user runs it: controls found by Name as the designer joins them,
     /// buttons clicked, with config.xml and the radio stand-in (stubs/radio.py on ./COM7) in a fresh working directory.
     /// </summary>
     public class Form1Tests : IDisposable
